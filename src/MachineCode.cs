@@ -34,14 +34,12 @@ public static class MachineCode
         if (string.IsNullOrWhiteSpace(os) || string.IsNullOrWhiteSpace(cpu))
             return new Result("MC-" + new string('A', 16), new Dictionary<string, string>(), Degraded: true);
 
-        string mac, disk, machFile;
-        bool macDeg, diskDeg, machDeg;
-        (mac, macDeg) = Wrap(BuildMacAddrs);
-        (disk, diskDeg) = Wrap(BuildDiskSerials);
-        (machFile, machDeg) = BuildMachineFileHash(cachedCode);
+        var (mac, macDeg) = Wrap(BuildMacAddrs);
+        var (disk, diskDeg) = Wrap(BuildDiskSerials);
+        var (machFile, machDeg) = BuildMachineFileHash(cachedCode);
 
         // 任一维度取不到 → 整机异常
-        if (macDeg || diskDeg || machDeg || string.IsNullOrWhiteSpace(macAddrsRaw(mac)) || string.IsNullOrWhiteSpace(disk))
+        if (macDeg || diskDeg || machDeg || string.IsNullOrWhiteSpace(mac) || string.IsNullOrWhiteSpace(disk))
         {
             if (!string.IsNullOrWhiteSpace(cachedCode) && cachedCode.Trim().StartsWith("MC-", StringComparison.OrdinalIgnoreCase))
                 return new Result("MC-" + Normalize(cachedCode), new Dictionary<string, string>(), Degraded: false);
@@ -50,13 +48,11 @@ public static class MachineCode
 
         var parts = new Dictionary<string, string>
         {
-            ["os"] = os, ["cpu"] = cpu, ["mac"] = macAddrsRaw(mac)!, ["disk"] = disk!, ["mach"] = machFile!,
+            ["os"] = os, ["cpu"] = cpu, ["mac"] = mac, ["disk"] = disk, ["mach"] = machFile,
         };
-        var raw = $"os={os};cpu={cpu};mac={macAddrsRaw(mac)};disk={disk};mach={machFile}";
+        var raw = $"os={os};cpu={cpu};mac={mac};disk={disk};mach={machFile}";
         var h = Sm2.Hash(System.Text.Encoding.UTF8.GetBytes(raw));
         return new Result("MC-" + Sm2.ToBase32(h[..10]), parts, Degraded: false);
-
-        static string macAddrsRaw(string s) => s ?? "";
     }
 
     /// <summary>规范化：去掉 "MC-" 前缀与空格、统一大写。</summary>
@@ -84,7 +80,7 @@ public static class MachineCode
             if (k is null) return ("", true);
             var os = k.GetValue("ProductName")?.ToString()
                      ?? k.GetValue("DisplayVersion")?.ToString();
-            return (!string.IsNullOrWhiteSpace(os) ? os!.Trim() : "", false);
+            return (!string.IsNullOrWhiteSpace(os) ? os.Trim() : "", false);
         }
         catch { return ("", true); }
     }
