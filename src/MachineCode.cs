@@ -120,12 +120,10 @@ public static class MachineCode
             foreach (var ni in nics)
             {
                 if (ni.NetworkInterfaceType == NetworkInterfaceType.Loopback) continue;
-                var s = ni.Speed;
-                if (s <= 0) continue;
+                if (ni.Speed <= 0) continue;
                 var nm = ni.Name ?? "";
                 if (nm.StartsWith("vEthernet", StringComparison.OrdinalIgnoreCase) ||
-                    nm.Contains("virtual", StringComparison.OrdinalIgnoreCase) ||
-                    nm.Contains("Virtual", StringComparison.OrdinalIgnoreCase)) continue;
+                    nm.Contains("virtual", StringComparison.OrdinalIgnoreCase)) continue;
                 var m = ni.GetPhysicalAddress().ToString();
                 if (string.IsNullOrWhiteSpace(m) || m.Replace(":", "").Replace("-", "").Trim().Length == 0) continue;
                 macs.Add(m);
