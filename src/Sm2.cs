@@ -81,9 +81,9 @@ public static class Sm2
     {
         var digest = new SM3Digest();
         digest.BlockUpdate(data, 0, data.Length);
-        var o = new byte[digest.GetDigestSize()];
-        digest.DoFinal(o, 0);
-        return o;
+        var output = new byte[digest.GetDigestSize()];
+        digest.DoFinal(output, 0);
+        return output;
     }
 
     /// <summary>SM3 哈希 Hex 小写。</summary>
@@ -95,9 +95,9 @@ public static class Sm2
         var mac = new HMac(new SM3Digest());
         mac.Init(new KeyParameter(key));
         mac.BlockUpdate(data, 0, data.Length);
-        var o = new byte[mac.GetMacSize()];
-        mac.DoFinal(o, 0);
-        return o;
+        var output = new byte[mac.GetMacSize()];
+        mac.DoFinal(output, 0);
+        return output;
     }
 
     /// <summary>HMAC-SM3 Hex 小写。</summary>
@@ -106,19 +106,19 @@ public static class Sm2
     /// <summary>每 5 字节 → 8 个 Crockford Base32 字符（10 字节 = 80 bit → 16 字符）。</summary>
     public static string ToBase32(byte[] data)
     {
-        const string A = "0123456789ABCDEFGHJKMNPQRSTVWXYZ";
+        const string Alphabet = "0123456789ABCDEFGHJKMNPQRSTVWXYZ";
         var sb = new StringBuilder();
         for (int i = 0; i < data.Length; i += 5)
         {
             long chunk = 0; for (int j = 0; j < 5 && i + j < data.Length; j++) chunk = (chunk << 8) | data[i + j];
-            sb.Append(A[(int)((chunk >> 35) & 0x1F)]);
-            sb.Append(A[(int)((chunk >> 30) & 0x1F)]);
-            sb.Append(A[(int)((chunk >> 25) & 0x1F)]);
-            sb.Append(A[(int)((chunk >> 20) & 0x1F)]);
-            sb.Append(A[(int)((chunk >> 15) & 0x1F)]);
-            sb.Append(A[(int)((chunk >> 10) & 0x1F)]);
-            sb.Append(A[(int)((chunk >> 5) & 0x1F)]);
-            sb.Append(A[(int)(chunk & 0x1F)]);
+            sb.Append(Alphabet[(int)((chunk >> 35) & 0x1F)]);
+            sb.Append(Alphabet[(int)((chunk >> 30) & 0x1F)]);
+            sb.Append(Alphabet[(int)((chunk >> 25) & 0x1F)]);
+            sb.Append(Alphabet[(int)((chunk >> 20) & 0x1F)]);
+            sb.Append(Alphabet[(int)((chunk >> 15) & 0x1F)]);
+            sb.Append(Alphabet[(int)((chunk >> 10) & 0x1F)]);
+            sb.Append(Alphabet[(int)((chunk >> 5) & 0x1F)]);
+            sb.Append(Alphabet[(int)(chunk & 0x1F)]);
         }
         return sb.ToString();
     }
