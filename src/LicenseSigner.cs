@@ -12,7 +12,7 @@ public sealed class SignRequest
     public DateTimeOffset NotBefore { get; set; }
     public DateTimeOffset ExpireAt { get; set; }
     public string PeriodText { get; set; } = "";
-    public string Kid { get; set; } = "LIC-2026";
+    public string Kid { get; set; } = BuiltinPublicKey.Kid;
     public int Seats { get; set; } = 1;
     public string IssuedBy { get; set; } = "Melritia";
     public string? Remark { get; set; }
